@@ -70,7 +70,7 @@ namespace MelnoNo
 
                     var sp = req.ServicePoint;
                     var prop = sp.GetType().GetProperty("HttpBehaviour", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                    prop.SetValue(sp, (byte)0, null);
+                    prop?.SetValue(sp, (byte)0, null);
 
                     req.Timeout = 9999999;
                     req.Credentials = System.Net.CredentialCache.DefaultCredentials;

@@ -11,7 +11,7 @@ namespace MelnoNo
 {
     class WebAPICall
     {
-        public async static Task<string> WebAPIMethod_V2(string fsAPIMethodName, string jsonData, int userID, int PUMLogID)
+        public async static Task<string> WebAPIMethod_V2(string fsAPIMethodName, string jsonData, int userID, int PUMLogID = 0)
         {
             try
             {
@@ -23,7 +23,7 @@ namespace MelnoNo
                 _httpClientObj.DefaultRequestHeaders.Accept.Add(contentType);
 
                 string lsEncriptionKey = userID.ToString() + "|NPV9|" + DateTime.Now.ToString();
-                _httpClientObj.DefaultRequestHeaders.Add("x0gOQQsiHIt66u36fgQe", CheckEncription.Encrypt(lsEncriptionKey));
+                _httpClientObj.DefaultRequestHeaders.Add("x0gOQQsiHIt66u36fgQe", WebEncriptDecript.Encrypt(lsEncriptionKey));
 
                 if (fsAPIMethodName.ToLower() != "validate" && CommonVariables.moNPUSettings.userSettings.EnableDebugMode)
                     CommonFunction.Activity_Log((PUMLogID > 0 ? "PUMLogID[" + PUMLogID.ToString() + "] " : "") + "WebAPIMethod_V2 >> [" + fsAPIMethodName + "]:" + jsonData);

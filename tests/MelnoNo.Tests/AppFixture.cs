@@ -182,6 +182,16 @@ namespace MelnoNo.Tests
             return Path.Combine(Printers, fsPrinter, fsFileName);
         }
 
+        /// <summary>
+        /// What the stand-in printer received under that name, once it is there (cmd copies it
+        /// after the agent moves on).
+        /// </summary>
+        public string Printed(string fsFileName, string fsPrinter = "ZEBRA")
+        {
+            WaitFor(() => File.Exists(PrinterFile(fsFileName, fsPrinter)), fsFileName + " printed");
+            return File.ReadAllText(PrinterFile(fsFileName, fsPrinter));
+        }
+
         public System.Data.DataRow Row(int fiPUMLogID)
         {
             return Ui(() => MasterForm.moPrintJobQueue.moDataTable.Select("PUMLogID = " + fiPUMLogID).FirstOrDefault());

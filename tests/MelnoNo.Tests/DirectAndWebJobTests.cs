@@ -46,8 +46,8 @@ namespace MelnoNo.Tests
             AppFixture.WaitFor(() => F.Statuses(4101).Any() && F.Statuses(4102).Any(), "both statuses");
             Assert.Equal(new[] { 15 }, F.Statuses(4101));
             Assert.Equal(new[] { 14 }, F.Statuses(4102));
-            Assert.Equal("kept 4101", File.ReadAllText(F.PrinterFile("JOB4101.prn")));
-            Assert.Equal("kept 4102", File.ReadAllText(F.PrinterFile("JOB4102.prn")));
+            Assert.Equal("kept 4101", F.Printed("JOB4101.prn"));
+            Assert.Equal("kept 4102", F.Printed("JOB4102.prn"));
         }
 
         [Fact]
@@ -57,7 +57,7 @@ namespace MelnoNo.Tests
             F.Send("PrintLogResponse", F.Job(4201, 42, "JOB4201.prn", 1, 106));
 
             AppFixture.WaitFor(() => F.Statuses(4201).Contains(15), "Printed From Web");
-            Assert.Equal("fetched 4201", File.ReadAllText(F.PrinterFile("JOB4201.prn")));
+            Assert.Equal("fetched 4201", F.Printed("JOB4201.prn"));
             Assert.Equal("fetched 4201", File.ReadAllText(F.AppPath("PRNFiles/" + F.Today + "/42/JOB4201.prn")));
         }
 
@@ -68,6 +68,7 @@ namespace MelnoNo.Tests
             F.PublishZip("43/JOB4301.zip", "JOB4301.prn", "job 4301");
             F.Send("PrintLogResponse", F.Job(4301, 43, "JOB4301.zip"));
             AppFixture.WaitFor(() => F.Row(4301) != null && (string)F.Row(4301)["Status"] == "Printed", "the Printed row");
+            F.Printed("JOB4301.prn");
             File.Delete(F.PrinterFile("JOB4301.prn"));
 
             F.Send("PrintLogResponse", F.Job(4301, 43, "JOB4301.prn", 1, 106));
@@ -85,8 +86,8 @@ namespace MelnoNo.Tests
             F.Send("PrintLogDirectResponse", Direct(4402, 106, 1, F.Today + @"\44\JOB4402.prn"));
 
             AppFixture.WaitFor(() => F.Statuses(4401).Contains(15) && F.Statuses(4402).Contains(15), "both Printed From Web");
-            Assert.Equal("kept 4401", File.ReadAllText(F.PrinterFile("JOB4401.prn")));
-            Assert.Equal("fetched 4402", File.ReadAllText(F.PrinterFile("JOB4402.prn")));
+            Assert.Equal("kept 4401", F.Printed("JOB4401.prn"));
+            Assert.Equal("fetched 4402", F.Printed("JOB4402.prn"));
             Assert.True(File.Exists(F.AppPath("PRNFiles/" + F.Today + "/44/JOB4402.prn")));
         }
 
@@ -98,7 +99,7 @@ namespace MelnoNo.Tests
 
             AppFixture.WaitFor(() => F.Statuses(4501).Contains(3), "Printed");
             Assert.Equal(new[] { 16, 1, 2, 3 }, F.Statuses(4501));
-            Assert.Equal("%PDF-1.4 job 4501", File.ReadAllText(F.PrinterFile("1_PDF4501.pdf")));
+            Assert.Equal("%PDF-1.4 job 4501", F.Printed("1_PDF4501.pdf"));
             Assert.True(File.Exists(F.AppPath("PRNFiles/" + F.Today + "/groupprint/PDF4501.pdf")));
         }
 

@@ -29,7 +29,7 @@ namespace MelnoNo.Tests
             F.Send("PrintLogResponse", F.Job(3101, 31, "JOB3101.zip"));
 
             AppFixture.WaitFor(() => F.Received("POST /api/npu/deletejobs").Any(b => (string)b["PUMLogIDs"] == "3101"), "deletejobs");
-            Assert.Equal("^XA^FDjob 3101^FS^XZ", File.ReadAllText(F.PrinterFile("JOB3101.prn")));
+            Assert.Equal("^XA^FDjob 3101^FS^XZ", F.Printed("JOB3101.prn"));
             Assert.True(File.Exists(F.AppPath("PRNFiles/" + F.Today + "/31/JOB3101.prn")));
             Assert.Equal(new[] { 16, 1, 2, 3 }, F.Statuses(3101));
             Assert.Null(F.Row(3101));
@@ -46,7 +46,7 @@ namespace MelnoNo.Tests
             AppFixture.WaitFor(() => F.Row(3201) != null && (string)F.Row(3201)["Status"] == "Printed", "the Printed row");
             Assert.Equal(@"32\JOB3201.prn", (string)F.Row(3201)["PrintFile"]);
             Assert.Equal("PRN Label", (string)F.Row(3201)["Type"]);
-            Assert.True(File.Exists(F.PrinterFile("JOB3201.prn")));
+            F.Printed("JOB3201.prn");
         }
 
         [Fact]
@@ -58,7 +58,7 @@ namespace MelnoNo.Tests
 
             AppFixture.WaitFor(() => F.Statuses(3301).Contains(3), "Printed");
             Assert.Equal(new[] { 16, 1, 2, 3 }, F.Statuses(3301));
-            Assert.True(File.Exists(F.PrinterFile("JOB3301.prn")));
+            F.Printed("JOB3301.prn");
         }
 
         [Fact]
@@ -94,7 +94,7 @@ namespace MelnoNo.Tests
             F.PublishZip("36/JOB3602.zip", "JOB3602.prn", "job 3602");
             F.Send("PrintLogResponse", F.Job(3602, 36, "JOB3602.zip"));
 
-            AppFixture.WaitFor(() => F.Statuses(3602).Contains(3), "the later job printed");
+            F.Printed("JOB3602.prn");
             Assert.Empty(F.Statuses(3601));
             Assert.False(File.Exists(F.PrinterFile("JOB3601.prn")));
         }

@@ -106,8 +106,6 @@ app.Map("/api/npu/{method}", async (string method, HttpContext ctx) =>
             return Results.Text("1");
         case "updateuserprinters":
             store.Record("api", name, body);
-            if (Json.Parse(body) is not JsonArray printers) return Results.BadRequest("body is not a JSON array");
-            store.UserPrinters = printers;
             return Results.Text("1");
         case "searchjobs":
             store.Record("api", name, body);
@@ -132,7 +130,6 @@ app.MapPost("/stub/send/{method}", async (string method, HttpRequest request, IH
     return Results.Text(store.ConnectedCount.ToString());
 });
 app.MapGet("/stub/calls", () => store.Calls());
-app.MapGet("/stub/userprinters", () => Results.Content(store.UserPrinters is { } printers ? Json.Text(printers) : "[]", "application/json"));
 
 app.Run();
 
@@ -248,7 +245,7 @@ static class Json
     }
 }
 
-// Everything the stub remembers: the call list, issued hub keys, jobs and printer lists.
+// Everything the stub remembers: the call list, issued hub keys and jobs.
 class Store
 {
     readonly object gate = new();
@@ -256,7 +253,6 @@ class Store
     readonly HashSet<string> keys = new();
     readonly HashSet<string> connections = new();
     readonly SortedDictionary<int, JsonObject> jobs = new();
-    JsonArray? userPrinters;
 
     public void Record(string kind, string name, string body)
     {
@@ -280,12 +276,6 @@ class Store
     }
 
     public int ConnectedCount { get { lock (gate) return connections.Count; } }
-
-    public JsonArray? UserPrinters
-    {
-        get { lock (gate) return (JsonArray?)userPrinters?.DeepClone(); }
-        set { lock (gate) userPrinters = value; }
-    }
 
     public void AddJob(JsonObject job)
     {

@@ -111,6 +111,39 @@ namespace MelnoNo.Tests
             Ui(() => foForm.Close());
         }
 
+        /// <summary>
+        /// Clicks the main window's menu item of that text, as the user does, and returns the
+        /// dialog it opens (each dialog bears its menu item's text).
+        /// </summary>
+        public Form OpenFromMenu(string fsText)
+        {
+            MasterForm loMasterForm = frmLogin.moMasterForm;
+            loMasterForm.BeginInvoke((Action)(() => loMasterForm.MainMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == fsText).PerformClick()));
+            return WaitForWindow(fsText);
+        }
+
+        public T Find<T>(Form foForm, string fsName) where T : Control
+        {
+            return (T)Ui(() => foForm.Controls.Find(fsName, true).Single());
+        }
+
+        /// <summary>
+        /// Clicks the button without waiting, since the click may open a modal message box.
+        /// </summary>
+        public void Click(Form foForm, string fsButton)
+        {
+            Button loButton = Find<Button>(foForm, fsButton);
+            foForm.BeginInvoke((Action)(() => loButton.PerformClick()));
+        }
+
+        /// <summary>
+        /// The text of a message box: Mono's MessageBoxForm keeps it in msgbox_text.
+        /// </summary>
+        public string MessageText(Form foBox)
+        {
+            return (string)foBox.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(foBox);
+        }
+
         public void Send(string fsMethod, object foBody)
         {
             moHttp.PostAsync(BaseUrl + "stub/send/" + fsMethod, new StringContent(foBody as string ?? JsonConvert.SerializeObject(foBody), Encoding.UTF8, "text/plain")).Result.EnsureSuccessStatusCode();

@@ -78,8 +78,8 @@ namespace MelnoNo
         }
 
         /// <summary>
-        /// Reads the settings saved by SaveNPUSettings; without that file, logging is on and no
-        /// proxy is set.
+        /// Reads the settings saved by SaveNPUSettings; without that file, logging is on, no
+        /// proxy is set and no column is hidden.
         /// </summary>
         public static NPUSettings LoadNPUSettings()
         {
@@ -92,6 +92,9 @@ namespace MelnoNo
                 loNPUSettings.userSettings = new UserSettings { EnableLog = true };
             if (loNPUSettings.proxySettings == null)
                 loNPUSettings.proxySettings = new ProxySettings();
+            // frmColumnsSetting splits it, which a null would stop
+            if (loNPUSettings.HiddenColumns == null)
+                loNPUSettings.HiddenColumns = string.Empty;
             return loNPUSettings;
         }
 

@@ -43,6 +43,9 @@ namespace MelnoNo
                 string[] lsCredentials = WebEncriptDecript.Decrypt(File.ReadAllText(CommonVariables.msCredentialsPath)).Split(new[] { '\n' }, 2);
                 txtUserName.Text = lsCredentials[0];
                 txtPassword.Text = lsCredentials.Length > 1 ? lsCredentials[1] : string.Empty;
+                // After Load: the sign-in can finish without pausing, and its Hide() inside Load
+                // would be undone when the window is then shown
+                await Task.Yield();
                 await Login();
             }
         }

@@ -225,6 +225,18 @@ namespace MelnoNo.Tests
             return File.ReadAllText(PrinterFile(fsFileName, fsPrinter));
         }
 
+        /// <summary>
+        /// Reads a file the program may be writing; Mono keeps Windows' sharing rules, so a plain
+        /// read would make the program's own write of it fail.
+        /// </summary>
+        public static string ReadShared(string fsPath)
+        {
+            using (StreamReader loReader = new StreamReader(new FileStream(fsPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+            {
+                return loReader.ReadToEnd();
+            }
+        }
+
         public System.Data.DataRow Row(int fiPUMLogID)
         {
             return Ui(() => MasterForm.moPrintJobQueue.moDataTable.Select("PUMLogID = " + fiPUMLogID).FirstOrDefault());

@@ -32,7 +32,7 @@ namespace MelnoNo.Tests
         {
             try
             {
-                return (bool?)JObject.Parse(File.ReadAllText(CommonVariables.msSettingJSONPath))["userSettings"][fsName];
+                return (bool?)JObject.Parse(AppFixture.ReadShared(CommonVariables.msSettingJSONPath))["userSettings"][fsName];
             }
             catch (Exception)
             {
@@ -67,7 +67,7 @@ namespace MelnoNo.Tests
             SendAndWait("EnableLog", "EnableLog", true);
             CommonFunction.Activity_Log("while enabled");
 
-            string lsLog = File.ReadAllText(lsActivityLog);
+            string lsLog = AppFixture.ReadShared(lsActivityLog);
             Assert.DoesNotContain("while disabled", lsLog);
             Assert.Contains("while enabled", lsLog);
         }

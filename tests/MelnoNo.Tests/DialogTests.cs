@@ -166,7 +166,7 @@ namespace MelnoNo.Tests
             try
             {
                 Assert.Equal("SO,Color", CommonVariables.moNPUSettings.HiddenColumns);
-                Assert.Equal("SO,Color", (string)JObject.Parse(File.ReadAllText(CommonVariables.msSettingJSONPath))["HiddenColumns"]);
+                Assert.Equal("SO,Color", (string)JObject.Parse(AppFixture.ReadShared(CommonVariables.msSettingJSONPath))["HiddenColumns"]);
                 Assert.Equal(new[] { false, false, true }, F.Ui(() => new[] { loGrid.Columns["SO"].Visible, loGrid.Columns["Color"].Visible, loGrid.Columns["Type"].Visible }));
 
                 loDialog = F.OpenFromMenu("Columns Settings");

@@ -433,7 +433,7 @@ namespace MelnoNo
 
             try
             {
-                await _connection.InvokeAsync(methodName, args);
+                await _connection.InvokeCoreAsync(methodName, args);
                 SignalR_Log("Message sent: " + methodName);
             }
             catch (Exception ex)

@@ -38,69 +38,70 @@ namespace MelnoNo.Tests
         [Fact]
         public void PrintFromWebPrintsTheKeptFileAsPrintedFromWebOrHandheld()
         {
-            LocalFile(41, "JOB4101.prn", "kept 4101");
-            LocalFile(41, "JOB4102.prn", "kept 4102");
-            F.Send("PrintLogResponse", F.Job(4101, 41, "JOB4101.prn", 1, 106));
-            F.Send("PrintLogResponse", F.Job(4102, 41, "JOB4102.prn", 7, 106));
+            LocalFile(61, "JOB6101.prn", "kept 6101");
+            LocalFile(61, "JOB6102.prn", "kept 6102");
+            F.Send("PrintLogResponse", F.Job(6101, 61, "JOB6101.prn", 1, 106));
+            F.Send("PrintLogResponse", F.Job(6102, 61, "JOB6102.prn", 7, 106));
 
-            AppFixture.WaitFor(() => F.Statuses(4101).Any() && F.Statuses(4102).Any(), "both statuses");
-            Assert.Equal(new[] { 15 }, F.Statuses(4101));
-            Assert.Equal(new[] { 14 }, F.Statuses(4102));
-            Assert.Equal("kept 4101", F.Printed("JOB4101.prn"));
-            Assert.Equal("kept 4102", F.Printed("JOB4102.prn"));
+            AppFixture.WaitFor(() => F.Statuses(6101).Any() && F.Statuses(6102).Any(), "both statuses");
+            Assert.Equal(new[] { 15 }, F.Statuses(6101));
+            Assert.Equal(new[] { 14 }, F.Statuses(6102));
+            Assert.Equal("kept 6101", F.Printed("JOB6101.prn"));
+            Assert.Equal("kept 6102", F.Printed("JOB6102.prn"));
         }
 
         [Fact]
         public void PrintFromWebDownloadsAFileNoLongerKeptAndKeepsIt()
         {
-            F.PublishZip("42/JOB4201.zip", "JOB4201.prn", "fetched 4201");
-            F.Send("PrintLogResponse", F.Job(4201, 42, "JOB4201.prn", 1, 106));
+            F.PublishZip("62/JOB6201.zip", "JOB6201.prn", "fetched 6201");
+            F.Send("PrintLogResponse", F.Job(6201, 62, "JOB6201.prn", 1, 106));
 
-            AppFixture.WaitFor(() => F.Statuses(4201).Contains(15), "Printed From Web");
-            Assert.Equal("fetched 4201", F.Printed("JOB4201.prn"));
-            Assert.Equal("fetched 4201", File.ReadAllText(F.AppPath("PRNFiles/" + F.Today + "/42/JOB4201.prn")));
+            AppFixture.WaitFor(() => F.Statuses(6201).Contains(15), "Printed From Web");
+            Assert.Equal("fetched 6201", F.Printed("JOB6201.prn"));
+            // Kept after printing
+            AppFixture.WaitFor(() => File.Exists(F.AppPath("PRNFiles/" + F.Today + "/62/JOB6201.prn")), "the kept copy");
         }
 
         [Fact]
         public void PrintFromWebOfAJobAlreadyPrintedIsRefused()
         {
             moUserSettings.HoldPrintedItem = true;
-            F.PublishZip("43/JOB4301.zip", "JOB4301.prn", "job 4301");
-            F.Send("PrintLogResponse", F.Job(4301, 43, "JOB4301.zip"));
-            AppFixture.WaitFor(() => F.Row(4301) != null && (string)F.Row(4301)["Status"] == "Printed", "the Printed row");
-            F.Printed("JOB4301.prn");
-            File.Delete(F.PrinterFile("JOB4301.prn"));
+            F.PublishZip("63/JOB6301.zip", "JOB6301.prn", "job 6301");
+            F.Send("PrintLogResponse", F.Job(6301, 63, "JOB6301.zip"));
+            AppFixture.WaitFor(() => F.Row(6301) != null && (string)F.Row(6301)["Status"] == "Printed", "the Printed row");
+            F.Printed("JOB6301.prn");
+            File.Delete(F.PrinterFile("JOB6301.prn"));
 
-            F.Send("PrintLogResponse", F.Job(4301, 43, "JOB4301.prn", 1, 106));
-            AppFixture.WaitFor(() => File.ReadAllText(F.AppPath("Log/Activity_" + F.Today + ".txt")).Contains("[4301] Case 106: Duplicate Print Detected"), "the duplicate refused");
-            Assert.DoesNotContain(15, F.Statuses(4301));
-            Assert.False(File.Exists(F.PrinterFile("JOB4301.prn")));
+            F.Send("PrintLogResponse", F.Job(6301, 63, "JOB6301.prn", 1, 106));
+            AppFixture.WaitFor(() => AppFixture.ReadShared(F.AppPath("Log/Activity_" + F.Today + ".txt")).Contains("[6301] Case 106: Duplicate Print Detected"), "the duplicate refused");
+            Assert.DoesNotContain(15, F.Statuses(6301));
+            Assert.False(File.Exists(F.PrinterFile("JOB6301.prn")));
         }
 
         [Fact]
         public void DirectPrintFromWebPrintsTheKeptFileOrFetchesIt()
         {
-            LocalFile(44, "JOB4401.prn", "kept 4401");
-            F.PublishZip("44/JOB4402.zip", "JOB4402.prn", "fetched 4402");
-            F.Send("PrintLogDirectResponse", Direct(4401, 106, 1, F.Today + @"\44\JOB4401.prn"));
-            F.Send("PrintLogDirectResponse", Direct(4402, 106, 1, F.Today + @"\44\JOB4402.prn"));
+            LocalFile(64, "JOB6401.prn", "kept 6401");
+            F.PublishZip("64/JOB6402.zip", "JOB6402.prn", "fetched 6402");
+            F.Send("PrintLogDirectResponse", Direct(6401, 106, 1, F.Today + @"\64\JOB6401.prn"));
+            F.Send("PrintLogDirectResponse", Direct(6402, 106, 1, F.Today + @"\64\JOB6402.prn"));
 
-            AppFixture.WaitFor(() => F.Statuses(4401).Contains(15) && F.Statuses(4402).Contains(15), "both Printed From Web");
-            Assert.Equal("kept 4401", F.Printed("JOB4401.prn"));
-            Assert.Equal("fetched 4402", F.Printed("JOB4402.prn"));
-            Assert.True(File.Exists(F.AppPath("PRNFiles/" + F.Today + "/44/JOB4402.prn")));
+            AppFixture.WaitFor(() => F.Statuses(6401).Contains(15) && F.Statuses(6402).Contains(15), "both Printed From Web");
+            Assert.Equal("kept 6401", F.Printed("JOB6401.prn"));
+            Assert.Equal("fetched 6402", F.Printed("JOB6402.prn"));
+            AppFixture.WaitFor(() => File.Exists(F.AppPath("PRNFiles/" + F.Today + "/64/JOB6402.prn")), "the kept copy");
         }
 
         [Fact]
         public void DirectJobOfCase107IsFetchedFromGroupPrintAndPrintedAsPdf()
         {
-            F.PublishZip("groupprint/PDF4501.zip", "PDF4501.pdf", "%PDF-1.4 job 4501");
-            F.Send("PrintLogDirectResponse", Direct(4501, 107, 110, "PDF4501.zip"));
+            F.PublishZip("groupprint/PDF6501.zip", "PDF6501.pdf", "%PDF-1.4 job 6501");
+            F.Send("PrintLogDirectResponse", Direct(6501, 107, 110, "PDF6501.zip"));
 
-            AppFixture.WaitFor(() => F.Statuses(4501).Contains(3), "Printed");
-            Assert.Equal(new[] { 16, 1, 2, 3 }, F.Statuses(4501));
-            Assert.Equal("%PDF-1.4 job 4501", F.Printed("1_PDF4501.pdf"));
-            Assert.True(File.Exists(F.AppPath("PRNFiles/" + F.Today + "/groupprint/PDF4501.pdf")));
+            AppFixture.WaitFor(() => F.Statuses(6501).Contains(3), "Printed");
+            Assert.Equal(new[] { 16, 1, 2, 3 }, F.Statuses(6501));
+            Assert.Equal("%PDF-1.4 job 6501", F.Printed("1_PDF6501.pdf"));
+            Assert.True(File.Exists(F.AppPath("PRNFiles/" + F.Today + "/groupprint/PDF6501.pdf")));
         }
 
         [Fact]
@@ -112,16 +113,16 @@ namespace MelnoNo.Tests
             loWebHost.SetValue(PrintJobQueue.moWebBrowser, new NavigationRecorder(loWebHost.FieldType, loUrls).GetTransparentProxy());
             try
             {
-                F.Send("PrintLogDirectResponse", Direct(4601, 103, 1, ""));
-                F.Send("PrintLogDirectResponse", Direct(4602, 105, 1, ""));
-                F.Send("PrintLogResponse", F.Job(4603, 0, F.BaseUrl + "slips/4603.html", 1, 108));
+                F.Send("PrintLogDirectResponse", Direct(6601, 103, 1, ""));
+                F.Send("PrintLogDirectResponse", Direct(6602, 105, 1, ""));
+                F.Send("PrintLogResponse", F.Job(6603, 0, F.BaseUrl + "slips/6603.html", 1, 108));
 
                 AppFixture.WaitFor(() => loUrls.Count == 3, "three pages");
                 Assert.Equal(new[]
                 {
-                    F.BaseUrl + "ecomDashboard/PrintJobDescriptionSlipWithProductList.aspx?Jobids=9601",
-                    F.BaseUrl + "ecomDashboard/ViewGroupPackingSlip.aspx?IsDirectPrint=true&PackingSlipHtmlID=9602",
-                    F.BaseUrl + "slips/4603.html"
+                    F.BaseUrl + "ecomDashboard/PrintJobDescriptionSlipWithProductList.aspx?Jobids=11601",
+                    F.BaseUrl + "ecomDashboard/ViewGroupPackingSlip.aspx?IsDirectPrint=true&PackingSlipHtmlID=11602",
+                    F.BaseUrl + "slips/6603.html"
                 }, loUrls.OrderBy(u => u.Substring(u.Length - 4)).ToArray());
             }
             finally

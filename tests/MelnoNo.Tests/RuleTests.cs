@@ -107,7 +107,7 @@ namespace MelnoNo.Tests
             {
                 CommonVariables.moNPUSettings.userSettings.EnableLog = true;
             }
-            string lsText = File.ReadAllText(lsLog);
+            string lsText = AppFixture.ReadShared(lsLog);
             Assert.DoesNotContain("while disabled", lsText);
             Assert.Contains("while enabled", lsText);
         }

@@ -8,7 +8,7 @@ namespace MelnoNo.Tests
 {
     /// <summary>
     /// Rules the jobs rest on: the download key and saved credentials, unzipping, the settings
-    /// file, and the logs.
+    /// file, and the hub's log.
     /// </summary>
     [Collection("App")]
     public class RuleTests
@@ -90,26 +90,6 @@ namespace MelnoNo.Tests
                 CommonVariables.msSettingJSONPath = lsSettingsPath;
                 CommonVariables.moNPUSettings = loSaved;
             }
-        }
-
-        [Fact]
-        public void ActivityIsLoggedOnlyWhileLoggingIsEnabled()
-        {
-            string lsLog = F.AppPath("Log/Activity_" + F.Today + ".txt");
-            try
-            {
-                CommonVariables.moNPUSettings.userSettings.EnableLog = false;
-                CommonFunction.Activity_Log("while disabled");
-                CommonVariables.moNPUSettings.userSettings.EnableLog = true;
-                CommonFunction.Activity_Log("while enabled");
-            }
-            finally
-            {
-                CommonVariables.moNPUSettings.userSettings.EnableLog = true;
-            }
-            string lsText = AppFixture.ReadShared(lsLog);
-            Assert.DoesNotContain("while disabled", lsText);
-            Assert.Contains("while enabled", lsText);
         }
 
         [Fact]

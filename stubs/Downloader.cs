@@ -1,5 +1,5 @@
 // Stand-in for the commercial Downloader library: only the members MelnoNo calls; a plain
-// whole-file HttpClient download. ChunkCount and ParallelDownload are kept but not used.
+// whole-file HttpClient download.
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -34,12 +34,10 @@ namespace Downloader
         // HttpClient is safe to share between concurrent downloads.
         private readonly HttpClient moClient = new HttpClient();
 
+        // The configuration's chunking does not apply to a whole-file download.
         public DownloadService(DownloadConfiguration configuration)
         {
-            Configuration = configuration;
         }
-
-        public DownloadConfiguration Configuration { get; private set; }
 
         public event EventHandler<DownloadStartedEventArgs> DownloadStarted;
 

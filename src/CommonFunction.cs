@@ -104,24 +104,7 @@ namespace MelnoNo
         /// </summary>
         public static void UpdateJobStatusAPI(PrnGenerationMessage foPrintJob, string fsStatus, int fiStatus)
         {
-            JobPrintMessage loJobPrintMessage = new JobPrintMessage
-            {
-                PRNID = foPrintJob.PRNID,
-                Status = fiStatus,
-                stStatus = fsStatus,
-                UserID = foPrintJob.UserID,
-                PRNFileName = foPrintJob.PrnFileName,
-                PrinterName = foPrintJob.PrinterName,
-                MachineName = foPrintJob.MachineName,
-                Case = Convert.ToInt32(foPrintJob.Case),
-                PRNType = Convert.ToInt32(foPrintJob.PRNType),
-                PUMLogId = foPrintJob.PUMLogID,
-                OrderDetailID = foPrintJob.ODID
-            };
-            if (foPrintJob.AdminUserID > 0)
-                loJobPrintMessage.AdminUserID = foPrintJob.AdminUserID;
-
-            string lsJson = JsonConvert.SerializeObject(loJobPrintMessage);
+            string lsJson = JsonConvert.SerializeObject(SignalRClient.NewJobPrintMessage(foPrintJob, fsStatus, fiStatus));
             Activity_Log("[" + foPrintJob.PUMLogID + "][" + fsStatus + "] API >> UpdateJobStatus: " + lsJson);
             Task.Run(() => WebAPICall.WebAPIMethod_V2("UpdateJobStatus", lsJson, foPrintJob.UserID, foPrintJob.PUMLogID)).Wait();
         }

@@ -591,6 +591,29 @@ namespace MelnoNo
         /// </summary>
         public static void UpdateJobStatus(PrnGenerationMessage foPrintJob, string fsStatus, int fiStatus)
         {
+            JobPrintMessage foPrnLog = NewJobPrintMessage(foPrintJob, fsStatus, fiStatus);
+
+            string foJson = JsonConvert.SerializeObject(foPrnLog);
+            CommonFunction.Activity_Log("[" + foPrintJob.PUMLogID + "][" + fsStatus + "] SignalR >> UpdateJobStatus: " + foJson);
+            // Not awaited, so a failed send is not seen here and statuses sent in quick succession
+            // are not guaranteed to be delivered in call order.
+            moHubConnection.InvokeAsync("UpdateJobStatus", foJson);
+
+            // The same status is sent a second time under the admin's user ID so the admin who
+            // started the job also receives it; the first send always carries the job owner's ID.
+            if (foPrintJob.AdminUserID > 0)
+            {
+                foPrnLog.UserID = foPrintJob.AdminUserID;
+                foJson = JsonConvert.SerializeObject(foPrnLog);
+                moHubConnection.InvokeAsync("UpdateJobStatus", foJson);
+            }
+        }
+
+        /// <summary>
+        /// The status message for a job, as the hub and the Web API (UpdateJobStatusAPI) receive it.
+        /// </summary>
+        public static JobPrintMessage NewJobPrintMessage(PrnGenerationMessage foPrintJob, string fsStatus, int fiStatus)
+        {
             // Create a Job object
             JobPrintMessage foPrnLog = new JobPrintMessage();
             foPrnLog.PRNID = foPrintJob.PRNID;
@@ -608,21 +631,7 @@ namespace MelnoNo
             foPrnLog.PRNType = Convert.ToInt32(foPrintJob.PRNType);
             foPrnLog.PUMLogId = foPrintJob.PUMLogID;
             foPrnLog.OrderDetailID = foPrintJob.ODID;
-
-            string foJson = JsonConvert.SerializeObject(foPrnLog);
-            CommonFunction.Activity_Log("[" + foPrintJob.PUMLogID + "][" + fsStatus + "] SignalR >> UpdateJobStatus: " + foJson);
-            // Not awaited, so a failed send is not seen here and statuses sent in quick succession
-            // are not guaranteed to be delivered in call order.
-            moHubConnection.InvokeAsync("UpdateJobStatus", foJson);
-
-            // The same status is sent a second time under the admin's user ID so the admin who
-            // started the job also receives it; the first send always carries the job owner's ID.
-            if (foPrintJob.AdminUserID > 0)
-            {
-                foPrnLog.UserID = foPrintJob.AdminUserID;
-                foJson = JsonConvert.SerializeObject(foPrnLog);
-                moHubConnection.InvokeAsync("UpdateJobStatus", foJson);
-            }
+            return foPrnLog;
         }
 
         /// <summary>

@@ -481,7 +481,7 @@ namespace MelnoNo
                         {
                             if (string.IsNullOrEmpty(prnGenerationMessage.stRFIDDataLocalPath))
                             {
-                                File.Copy(su_printFullPath, fsPrintFilesFolderLocation + Path.GetFileName(prnGenerationMessage.PrnFileName));
+                                File.Copy(su_printFullPath, fsPrintFilesFolderLocation + Path.GetFileName(prnGenerationMessage.PrnFileName), true);
                             }
                             CommonFunction.UpdateJobStatusAPI(prnGenerationMessage, "Ready To Print", 2);
 
@@ -492,7 +492,7 @@ namespace MelnoNo
                         else
                         {
                             Directory.CreateDirectory(fsPrintFilesFolderLocation);
-                            File.Copy(su_printFullPath, fsPrintFilesFolderLocation + Path.GetFileName(prnGenerationMessage.PrnFileName));
+                            File.Copy(su_printFullPath, fsPrintFilesFolderLocation + Path.GetFileName(prnGenerationMessage.PrnFileName), true);
                             CommonFunction.Activity_Log("PUMLogID[" + prnGenerationMessage.PUMLogID.ToString() + "] Ready To Print");
                             PrintFile(prnGenerationMessage, fsPrintFilesFolderLocation);
                         }

@@ -36,6 +36,20 @@ namespace MelnoNo.Tests
         }
 
         [Fact]
+        public void SecondJobWithTheSameFileThatDayIsPrintedAndKept()
+        {
+            F.PublishZip("38/JOB3801.zip", "JOB3801.prn", "first 3801");
+            F.Send("PrintLogResponse", F.Job(3801, 38, "JOB3801.zip"));
+            AppFixture.WaitFor(() => F.Statuses(3801).Contains(3), "the first job Printed");
+            F.PublishZip("38/JOB3801.zip", "JOB3801.prn", "second 3802");
+            F.Send("PrintLogResponse", F.Job(3802, 38, "JOB3801.zip"));
+
+            AppFixture.WaitFor(() => F.Statuses(3802).Contains(3), "the second job Printed");
+            Assert.Equal(new[] { 16, 1, 2, 3 }, F.Statuses(3802));
+            Assert.Equal("second 3802", File.ReadAllText(F.AppPath("PRNFiles/" + F.Today + "/38/JOB3801.prn")));
+        }
+
+        [Fact]
         public void HeldPrintedJobStaysInTheQueueAsPrinted()
         {
             moUserSettings.HoldPrintedItem = true;

@@ -55,6 +55,12 @@ namespace MelnoNo
                     }));
                 }
                 PrintJobQueue.moSelectedAutoIds.Clear();
+                // No selected row is left in the queue: there is nothing to move.
+                if (loselectedPUMLids.Length == 0)
+                {
+                    Close();
+                    return;
+                }
                 // Drops the trailing comma: "12,15," becomes "12,15".
                 loselectedPUMLids.Length--;
                 var printerName = new ChangePrinterName();

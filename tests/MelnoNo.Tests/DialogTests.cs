@@ -143,6 +143,24 @@ namespace MelnoNo.Tests
                 Assert.Equal(lsLaser, (string)loSent["PrinterName"]);
                 Assert.Equal(lsLaser, (string)F.Row(4301)["Printer"]);
                 Assert.Equal(lsLaser, (string)F.Row(4302)["Printer"]);
+
+                // The selected rows leave the queue while the dialog is open: nothing to move, it closes
+                F.Ui(() =>
+                {
+                    loGrid.ClearSelection();
+                    loGrid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToInt32(r.Cells["PUMLogID"].Value) == 4301).Selected = true;
+                });
+                loDialog = F.OpenFromMenu("Change Printer");
+                F.Ui(() =>
+                {
+                    loTable.Rows.Remove(F.Row(4301));
+                    loGrid.ClearSelection();
+                    F.Find<ComboBox>(loDialog, "cbPrinterList").Text = lsZebra;
+                });
+                liFrom = F.Calls().Count;
+                F.Click(loDialog, "button1");
+                AppFixture.WaitFor(() => !F.Ui(() => loDialog.Visible), "the dialog closed with no row to move");
+                Assert.Empty(F.Received("POST /api/npu/changeprinter", liFrom));
             }
             finally
             {

@@ -11,7 +11,7 @@ namespace MelnoNo
 {
     class WebAPICall
     {
-        public async static Task<string> WebAPIMethod_V2(string fsAPIMethodName, string jsonData, int userID, int PUMLogID = 0)
+        public async static Task<string> WebAPIMethod_V2(string fsAPIMethodName, string jsonData, int userID, int PUMLogID = 0, int fiRetry = 0)
         {
             try
             {
@@ -31,6 +31,7 @@ namespace MelnoNo
 
                 var contentData = new StringContent(jsonData, Encoding.UTF8, "application/json");
                 var response = _httpClientObj.PostAsync(api, contentData).Result;
+                response.EnsureSuccessStatusCode();
                 var jsonResult = await response.Content.ReadAsStringAsync();
 
                 return jsonResult;
@@ -41,10 +42,11 @@ namespace MelnoNo
                 CommonFunction.CreateErrorLog((PUMLogID > 0 ? "PUMLogID[" + PUMLogID.ToString() + "] " : "") + "WebAPIMethod_V2()", ex.StackTrace,
                     ex.ToString() + "\r\n -fsAPIMethodName: " + fsAPIMethodName + "\r\n -jsonData: " + (fsAPIMethodName.ToLower() != "validate" ? jsonData : "[hidden]"), CommonFunction.ErrorCase.WebAPIConnectionFailed);
 
-                if(fsAPIMethodName == "UpdateJobStatus")
+                // A status report is tried three more times, two seconds apart, then given up.
+                if(fsAPIMethodName == "UpdateJobStatus" && fiRetry < 3)
                 {
-                    System.Threading.Thread.Sleep(2000);
-                    return await WebAPIMethod_V2(fsAPIMethodName, jsonData, userID, PUMLogID);
+                    await Task.Delay(2000);
+                    return await WebAPIMethod_V2(fsAPIMethodName, jsonData, userID, PUMLogID, fiRetry + 1);
                 }
                 else
                     return "ERROR";

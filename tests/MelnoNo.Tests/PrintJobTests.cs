@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace MelnoNo.Tests
@@ -47,6 +48,22 @@ namespace MelnoNo.Tests
             AppFixture.WaitFor(() => F.Statuses(3802).Contains(3), "the second job Printed");
             Assert.Equal(new[] { 16, 1, 2, 3 }, F.Statuses(3802));
             Assert.Equal("second 3802", File.ReadAllText(F.AppPath("PRNFiles/" + F.Today + "/38/JOB3801.prn")));
+        }
+
+        [Fact]
+        public void StatusReportGivesUpWhileTheServerIsDown()
+        {
+            string lsWebAPIURL = CommonVariables.msWebAPIURL;
+            CommonVariables.msWebAPIURL = "http://127.0.0.1:" + AppFixture.FreePort() + "/";
+            try
+            {
+                Task loReport = Task.Run(() => CommonFunction.UpdateJobStatusAPI(F.Job(3901, 39, "JOB3901.zip"), "Printed", 3));
+                Assert.True(loReport.Wait(30000), "the status report never gave up");
+            }
+            finally
+            {
+                CommonVariables.msWebAPIURL = lsWebAPIURL;
+            }
         }
 
         [Fact]

@@ -106,12 +106,9 @@ namespace MelnoNo
                     {
                         // Waits five seconds before restarting so a server that drops every
                         // connection is not hammered in a tight loop; mbStopConnect suppresses
-                        // this after a deliberate stop.
+                        // this after a deliberate stop. A failed restart is tried again.
                         await Task.Delay(5000);
-                        // StartAsync is not awaited, so the state check below usually sees
-                        // Connecting rather than Connected and the loading form stays visible
-                        // until Reconnected or the monitor hides it.
-                        _ = moHubConnection.StartAsync();
+                        await StartUntilConnectedAsync();
                         if (moHubConnection.State == HubConnectionState.Connected)
                         {
                             MasterForm.moLoadingForm.Invoke((MethodInvoker)delegate
@@ -124,13 +121,13 @@ namespace MelnoNo
 
                 moHubConnection.Reconnecting += (arg) =>
                 {
+                    // The window title is set on the UI thread too, as this event comes on a
+                    // background thread.
                     MasterForm.moLoadingForm.Invoke((MethodInvoker)delegate
                     {
                         MasterForm.moLoadingForm.Show();
+                        frmLogin.moMasterForm.Text = "MelnoNo Version-" + CommonVariables.msVersion + "(Offline)";
                     });
-                    // The window title is set directly from this background thread, unlike the
-                    // loading form which goes through Invoke.
-                    frmLogin.moMasterForm.Text = "MelnoNo Version-" + CommonVariables.msVersion + "(Offline)";
                     CommonFunction.SignalR_Log("SignalR >> Reconnecting");
                     return Task.CompletedTask;
                 };
@@ -141,8 +138,8 @@ namespace MelnoNo
                     MasterForm.moLoadingForm.Invoke((MethodInvoker)delegate
                     {
                         MasterForm.moLoadingForm.Hide();
+                        frmLogin.moMasterForm.Text = "MelnoNo Version-" + CommonVariables.msVersion;
                     });
-                    frmLogin.moMasterForm.Text = "MelnoNo Version-" + CommonVariables.msVersion;
                     // After a reconnect, jobs sent while offline may have been missed, so the
                     // queue is searched again with missing files downloaded.
                     CommonVariables.mbIsDownloadMissingPRN = true;
@@ -172,9 +169,9 @@ namespace MelnoNo
                     }
                     else
                     {
-                        // Also reached when deserialization returns null, in which case reading
-                        // PUMLogID throws inside the handler.
-                        CommonFunction.Activity_Log("[" + foPrnLog.PUMLogID + "] SignalR[ERROR] >> PrintLogResponse: " + myString);
+                        // Also reached when deserialization returns null; the PUMLogID is then
+                        // left empty.
+                        CommonFunction.Activity_Log("[" + foPrnLog?.PUMLogID + "] SignalR[ERROR] >> PrintLogResponse: " + myString);
                     }
 
 
@@ -408,11 +405,10 @@ namespace MelnoNo
                 });
 
                 // Started on the thread pool so StartSignalR returns without blocking the calling
-                // thread; a failed first start faults this task and is not caught by the
-                // surrounding try.
+                // thread; a failed first start is tried again until the hub answers.
                 _ = Task.Run(async () =>
                 {
-                    await moHubConnection.StartAsync();
+                    await StartUntilConnectedAsync();
                     if (moHubConnection.State == HubConnectionState.Connected)
                     {
                         if (CommonVariables.moNPUSettings.userSettings.MonitorConnection)
@@ -431,6 +427,26 @@ namespace MelnoNo
                 SendEmail.SendNotificationForDisconnect("SignalRClient Connection Error");
             }
 
+        }
+
+        /// <summary>
+        /// Starts the hub connection, trying again every five seconds while the start fails, until
+        /// it is connected or a deliberate stop sets mbStopConnect.
+        /// </summary>
+        private static async Task StartUntilConnectedAsync()
+        {
+            while (!mbStopConnect && moHubConnection.State == HubConnectionState.Disconnected)
+            {
+                try
+                {
+                    await moHubConnection.StartAsync();
+                }
+                catch (Exception ex)
+                {
+                    CommonFunction.SignalR_Log("StartUntilConnectedAsync: " + ex.Message);
+                    await Task.Delay(5000);
+                }
+            }
         }
 
         /// <summary>

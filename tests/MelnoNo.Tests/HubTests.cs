@@ -49,6 +49,60 @@ namespace MelnoNo.Tests
         }
 
         [Fact]
+        public void StartAndRestartAreTriedAgainUntilTheHubAnswers()
+        {
+            // The hub reached through a port that drops each connection until it is opened
+            TcpListener loListener = new TcpListener(IPAddress.Loopback, 0);
+            loListener.Start();
+            int liDropped = 0;
+            bool lbOpen = false;
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    TcpClient loClient = loListener.AcceptTcpClient();
+                    if (!lbOpen)
+                    {
+                        liDropped++;
+                        loClient.Close();
+                        continue;
+                    }
+                    TcpClient loServer = new TcpClient("127.0.0.1", new Uri(F.BaseUrl).Port);
+                    loClient.GetStream().CopyToAsync(loServer.GetStream());
+                    loServer.GetStream().CopyToAsync(loClient.GetStream());
+                }
+            });
+            HubConnection loFixtureConnection = SignalRClient.moHubConnection;
+            string lsSignalRURL = CommonVariables.msSignalRURL;
+            CommonVariables.msSignalRURL = "http://127.0.0.1:" + ((IPEndPoint)loListener.LocalEndpoint).Port + "/";
+            try
+            {
+                new SignalRClient().StartSignalR();
+                AppFixture.WaitFor(() => liDropped > 0, "a failed start");
+                lbOpen = true;
+                AppFixture.WaitFor(() => SignalRClient.moHubConnection.State == HubConnectionState.Connected && !F.Ui(() => MasterForm.moLoadingForm.Visible), "the start tried again");
+
+                // Closed, and the first restart fails
+                lbOpen = false;
+                liDropped = 0;
+                F.Ui(() => MasterForm.moLoadingForm.Show());
+                SignalRClient.moHubConnection.StopAsync().Wait();
+                AppFixture.WaitFor(() => liDropped > 0, "a failed restart");
+                lbOpen = true;
+                AppFixture.WaitFor(() => SignalRClient.moHubConnection.State == HubConnectionState.Connected && !F.Ui(() => MasterForm.moLoadingForm.Visible), "the restart tried again");
+            }
+            finally
+            {
+                SignalRClient.mbStopConnect = true;
+                SignalRClient.moHubConnection.StopAsync().Wait();
+                SignalRClient.moHubConnection = loFixtureConnection;
+                SignalRClient.mbStopConnect = false;
+                CommonVariables.msSignalRURL = lsSignalRURL;
+                loListener.Stop();
+            }
+        }
+
+        [Fact]
         public void SecondClientSendsAndReceivesOnTheSameHub()
         {
             string lsSignalRLog = F.AppPath("Log/SignalR_" + F.Today + ".txt");

@@ -104,9 +104,9 @@ namespace MelnoNo
                 }
                 else
                 {
-                    // This branch also runs when deserialization gives null, and the interpolation
-                    // then reads PUMLogID from a null reference.
-                    Activity_Log($"[{_PrnGenerationMessage.PUMLogID}] SignalR[ERROR] >> PrintLogResponse: " + myString);
+                    // This branch also runs when deserialization gives null; the PUMLogID is then
+                    // left empty.
+                    Activity_Log($"[{_PrnGenerationMessage?.PUMLogID}] SignalR[ERROR] >> PrintLogResponse: " + myString);
                 }
             });
 
@@ -151,10 +151,11 @@ namespace MelnoNo
             _connection.On<string>("IsLoggedIn", myString =>
             {
                 // Set before stopping so that other code checking this flag can stop reconnect
-                // attempts for a session that is logged in elsewhere.
+                // attempts for a session that is logged in elsewhere; StopAsync cancels the token
+                // first, so the Closed handler does not reconnect it.
                 mbStopConnect = true;
 
-                _connection.StopAsync();
+                StopAsync();
                 // The message box blocks until the user clicks OK; only then does the process
                 // exit.
                 System.Windows.Forms.MessageBox.Show("You have logged in somewhere else. Please make sure there is no unfinished processing jobs and click OK.");
@@ -354,9 +355,9 @@ namespace MelnoNo
             catch (Exception ex)
             {
                 SignalR_Log($"Error while connecting: {ex.Message}");
-                // StartAsync and ReconnectAsync call each other: a failed start waits five seconds
-                // and retries, so the first call returns only after a connect succeeds or the
-                // shared token is cancelled.
+                // A failed start goes on in ReconnectAsync, which retries every five seconds, so
+                // the first call returns only after a connect succeeds or the shared token is
+                // cancelled.
                 await ReconnectAsync();
             }
         }
@@ -455,7 +456,7 @@ namespace MelnoNo
                     // Delaying on the shared token makes StopAsync end a pending wait at once,
                     // which surfaces as TaskCanceledException and leaves the loop.
                     await Task.Delay(5000, _cancellationTokenSource.Token);
-                    await StartAsync();
+                    await _connection.StartAsync(_cancellationTokenSource.Token);
 
                     if (IsConnected)
                     {

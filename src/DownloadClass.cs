@@ -228,8 +228,12 @@ namespace MelnoNo
                     p7z.FileName = _7zPath;
                     p7z.Arguments = "x " + "\"" + fsTargetFolderFullPath + fsPrnFileName_zip + "\"" + " \"-o" + fsTargetFolderFullPath + "\"";
 
-                    Process x = Process.Start(p7z);
-                    x.WaitForExit();
+                    using (Process x = Process.Start(p7z))
+                    {
+                        x.WaitForExit();
+                        if (x.ExitCode != 0)
+                            throw new IOException("7z.exe exited with code " + x.ExitCode.ToString());
+                    }
                 }
                 else
                 {

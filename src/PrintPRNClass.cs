@@ -26,6 +26,8 @@ namespace MelnoNo
                 try
                 {
                     proc.Start();
+                    // The output is drained so that the command never waits on a full pipe.
+                    proc.BeginOutputReadLine();
                     isSuccess = true;
                 }
                 catch (Exception ex)

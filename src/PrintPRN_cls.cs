@@ -56,6 +56,12 @@ namespace MelnoNo
                                 CommonFunction.Activity_Log("[" + foPrnGenerationMessage.PUMLogID.ToString() +"] Case 106: Retry Download(72) " + url);
                                 string suTempPath = CommonVariables.msUserAppDataPath + "Temp\\" + Guid.NewGuid().ToString("N") + "\\";
 								printFilePath = CommonVariables.downloadClass.DownloadAndExtract(foPrnGenerationMessage, url, suTempPath , true).Result;
+                                if (string.IsNullOrEmpty(printFilePath))
+                                {
+                                    CommonFunction.UpdateJobStatusAPI(foPrnGenerationMessage, "Download Failed", (int)Enums.ManualPRNUploadStatus.DownloadFailed);
+                                    UpdateJobStatusInGridView(foPrnGenerationMessage.PUMLogID, (int)Enums.ManualPRNUploadStatus.DownloadFailed, "Download failed");
+                                    return;
+                                }
                                 PrintFile(foPrnGenerationMessage, Path.GetDirectoryName(printFilePath) + "\\");
 
                                 Directory.CreateDirectory(fsPrintFilesFolderLocation);

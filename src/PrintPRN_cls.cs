@@ -109,7 +109,7 @@ namespace MelnoNo
            
             try
             {
-                if ((prnGenerationMessage.Case == 101) || (prnGenerationMessage.Case == 102) || (prnGenerationMessage.Case == 107))
+                if ((prnGenerationMessage.Case == 101) || (prnGenerationMessage.Case == (int)NPUSocket_Service.TransactionCase.PrintPRN_URL_WITH_ITEM_ID) || (prnGenerationMessage.Case == 107))
                 {
                     if (CommonVariables.moNPUSettings.userSettings.ChunkDownload)
                     {
@@ -310,7 +310,7 @@ namespace MelnoNo
             try
             {
 
-                if (CommonVariables.miUserType != 15 && foPrnGenerationMessage.IsDownloadRFIDDataToNPU && !string.IsNullOrEmpty(foPrnGenerationMessage.stRFIDDataLocalPath))
+                if (CommonVariables.miUserType != (int)Enums.UserType.BDUserFastPrint && foPrnGenerationMessage.IsDownloadRFIDDataToNPU && !string.IsNullOrEmpty(foPrnGenerationMessage.stRFIDDataLocalPath))
                 {
                     fsPrintFilePath = foPrnGenerationMessage.stRFIDDataLocalPath.Trim('\\') + "\\" + Path.GetFileNameWithoutExtension(foPrnGenerationMessage.PrnFileName) + ".prn";
                 }
@@ -483,7 +483,7 @@ namespace MelnoNo
                     try
                     {                        
                         CommonFunction.CreateDirectory(fsPrintFilesFolderLocation , false);
-                        if (CommonVariables.miUserType != 15 && prnGenerationMessage.IsDownloadRFIDDataToNPU)
+                        if (CommonVariables.miUserType != (int)Enums.UserType.BDUserFastPrint && prnGenerationMessage.IsDownloadRFIDDataToNPU)
                         {
                             if (string.IsNullOrEmpty(prnGenerationMessage.stRFIDDataLocalPath))
                             {
@@ -529,15 +529,15 @@ namespace MelnoNo
                 else
                 {
                     CommonFunction.Activity_Log("PUMLogID[" + prnGenerationMessage.PUMLogID.ToString() + "] Download Failed " + su_printFullPath);
-                    UpdateJobStatusInGridView(prnGenerationMessage.PUMLogID, 6, "Download failed");
-                    CommonFunction.UpdateJobStatusAPI(prnGenerationMessage, "Download Failed", 6);
+                    UpdateJobStatusInGridView(prnGenerationMessage.PUMLogID, (int)Enums.ManualPRNUploadStatus.DownloadFailed, "Download failed");
+                    CommonFunction.UpdateJobStatusAPI(prnGenerationMessage, "Download Failed", (int)Enums.ManualPRNUploadStatus.DownloadFailed);
                 }
             }
             else
             {
                 CommonFunction.Activity_Log("PUMLogID[" + prnGenerationMessage.PUMLogID.ToString() + "] Download Failed " + su_printFullPath);
-                UpdateJobStatusInGridView(prnGenerationMessage.PUMLogID, 6, "Download failed");
-                CommonFunction.UpdateJobStatusAPI(prnGenerationMessage, "Download Failed", 6);
+                UpdateJobStatusInGridView(prnGenerationMessage.PUMLogID, (int)Enums.ManualPRNUploadStatus.DownloadFailed, "Download failed");
+                CommonFunction.UpdateJobStatusAPI(prnGenerationMessage, "Download Failed", (int)Enums.ManualPRNUploadStatus.DownloadFailed);
             }
 
         }

@@ -316,7 +316,7 @@ namespace MelnoNo
                 }
                 DateTime lsCurrentDateTime = DateTime.Now;
                 string jobID = foPrnGenerationMessage.PRNID.ToString();
-                if (foPrnGenerationMessage.PRNType == 9 || foPrnGenerationMessage.ParentPRNID == 99)
+                if (foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.Sample_Label || foPrnGenerationMessage.ParentPRNID == 99)
                 {
                     if (foPrnGenerationMessage.ParentPRNID == 99)
                         jobID = "S" + jobID;
@@ -553,19 +553,19 @@ namespace MelnoNo
                     UpdateJobStatusInGridView(foPrnGenerationMessage.PUMLogID, 2, "Ready To Print");
                 }
                 if ((CommonVariables.moNPUSettings.userSettings.AutoPrint) ||
-                    (foPrnGenerationMessage.PRNType == 2) ||
-                    (foPrnGenerationMessage.PRNType == 3) ||
-                    (foPrnGenerationMessage.PRNType == 12) ||
-                    (foPrnGenerationMessage.PRNType == 11) ||
+                    (foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.Care_Label) ||
+                    (foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.Hang_Tag) ||
+                    (foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.Sticker) ||
+                    (foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.Woven_Label) ||
                     (foPrnGenerationMessage.Case == 106) ||
                     Convert.ToBoolean(foPrnGenerationMessage.IsAutoPrinting))
                 {
                     if (foPrnGenerationMessage.Status != 3 && foPrnGenerationMessage.Status != 4)
                     {
-                        if ((foPrnGenerationMessage.PRNType == 110) ||
-                            (foPrnGenerationMessage.PRNType == 10) ||
-                            (foPrnGenerationMessage.PRNType == 8) ||
-                            (foPrnGenerationMessage.PRNType == 66) ||
+                        if ((foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.PDF) ||
+                            (foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.PDF_Ticket) ||
+                            (foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.PDF_Label) ||
+                            (foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.PDF_Report) ||
                             (foPrnGenerationMessage.Case == 107))
                         {
                             liIsPrinted = PdfPrintLib.PrintPDF(foPrnGenerationMessage, fsPrintFilesFolderLocation, true, 1);
@@ -603,7 +603,7 @@ namespace MelnoNo
                            
                             if (foPrnGenerationMessage.Case == 106)
                             {
-                                if (foPrnGenerationMessage.PRNType == 7)
+                                if (foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.Handheld_Label)
                                 {
                                     CommonFunction.UpdateJobStatusAPI(foPrnGenerationMessage, "Printed From Handheld", 14);
                                     UpdateJobStatusInGridView(foPrnGenerationMessage.PUMLogID, 14, "Printed From Handheld", foPrnGenerationMessage.PrinterName);

@@ -46,7 +46,7 @@ namespace MelnoNo
 
         public static string msSettingJSONPath = msUserAppDataPath + "NPUSettings.json";
 
-        public static bool msLogOut = false;
+        public static bool mbLogOut = false;
 
         public static DownloadClass downloadClass = new DownloadClass();
 

@@ -109,7 +109,7 @@ namespace MelnoNo
 
         private void MasterForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (!CommonVariables.msLogOut && MessageBox.Show(this, "Are you sure you want to close MelnoNo? Jobs will not be printed while it is closed.",
+            if (!CommonVariables.mbLogOut && MessageBox.Show(this, "Are you sure you want to close MelnoNo? Jobs will not be printed while it is closed.",
                 "MelnoNo", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
                 e.Cancel = true;

@@ -270,7 +270,7 @@ namespace MelnoNo
                             {
                                 CommonFunction.SignalR_Log("NPU is rebooted");
                                 DisConnectUser();
-                                CommonVariables.msLogOut = true;
+                                CommonVariables.mbLogOut = true;
                                 // Application.Restart queues a new instance, and Environment.Exit
                                 // then ends this one right away without waiting for the stop begun
                                 // above to finish.
@@ -286,7 +286,7 @@ namespace MelnoNo
                             CommonVariables.moNPUSettings.RememberMe = false;
                             CommonVariables.moNPUSettings.IsAutoLogin = false;
                             CommonFunction.SaveNPUSettings(CommonVariables.moNPUSettings);
-                            CommonVariables.msLogOut = true;
+                            CommonVariables.mbLogOut = true;
                             DisConnectUser();
                             Application.Restart();
                             Environment.Exit(1);
@@ -389,7 +389,7 @@ namespace MelnoNo
                                     File.Delete(CommonVariables.msSettingJSONPath);
                                 }
                                 DisConnectUser();
-                                CommonVariables.msLogOut = true;
+                                CommonVariables.mbLogOut = true;
                                 Application.Restart();
                                 Environment.Exit(1);
                                 // Comes after Environment.Exit, so this success line is never
@@ -547,7 +547,7 @@ namespace MelnoNo
             {
                 CommonFunction.SignalR_Log($"NPU is forced to reboot");
                 DisConnectUser();
-                CommonVariables.msLogOut = true;
+                CommonVariables.mbLogOut = true;
                 Application.Restart();
                 Environment.Exit(1);
             }

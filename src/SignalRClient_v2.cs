@@ -214,7 +214,7 @@ namespace MelnoNo
                             // StopAsync is not awaited, so the restart and exit that follow can
                             // run before the disconnect has finished.
                             StopAsync();
-                            CommonVariables.msLogOut = true;
+                            CommonVariables.mbLogOut = true;
                             Application.Restart();
                             Environment.Exit(1);
                         }
@@ -228,7 +228,7 @@ namespace MelnoNo
                         moNPUSettings.IsAutoLogin = false;
                         SaveNPUSettings(moNPUSettings);
 
-                        CommonVariables.msLogOut = true;
+                        CommonVariables.mbLogOut = true;
                         StopAsync();
                         Application.Restart();
                         Environment.Exit(1);
@@ -328,7 +328,7 @@ namespace MelnoNo
                                 File.Delete(msSettingJSONPath);
                             }
                             StopAsync();
-                            CommonVariables.msLogOut = true;
+                            CommonVariables.mbLogOut = true;
                             Application.Restart();
                             // Environment.Exit does not return, so the success log line after it
                             // never runs.

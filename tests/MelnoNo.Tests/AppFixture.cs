@@ -264,7 +264,7 @@ namespace MelnoNo.Tests
 
         public void Dispose()
         {
-            CommonVariables.msLogOut = true;
+            CommonVariables.mbLogOut = true;
             SignalRClient.mbStopConnect = true;
             try
             {

@@ -11,7 +11,7 @@ namespace MelnoNo
 {
     public class DownloadClass
     {
-        public static SemaphoreSlim losemaphoreObject = new SemaphoreSlim(3, 3);
+        public static SemaphoreSlim moSemaphoreObject = new SemaphoreSlim(3, 3);
         private static DownloadConfiguration downloadOpt = new DownloadConfiguration()
         {
             ChunkCount = 8, // file parts to download, the default value is 1
@@ -44,7 +44,7 @@ namespace MelnoNo
 
         public async System.Threading.Tasks.Task<bool> DownloadFile(string fsFullLocalFilePathToDownload, string fsDownloadURL, string fsEncriptionKey, int PUMLogID)
         {
-            losemaphoreObject.Wait();
+            moSemaphoreObject.Wait();
             try
             {
                 if (File.Exists(fsFullLocalFilePathToDownload))
@@ -114,7 +114,7 @@ namespace MelnoNo
             {
                 try
                 {
-                    losemaphoreObject.Release();
+                    moSemaphoreObject.Release();
                 }
                 catch
                 {

@@ -544,7 +544,7 @@ namespace MelnoNo
 
         protected static void PrintFile(PrnGenerationMessage foPrnGenerationMessage , string fsPrintFilesFolderLocation)
         {
-            bool liIsPrinted = false;
+            bool flgIsPrinted = false;
             try
             {
                 if (foPrnGenerationMessage.Case != 106)
@@ -568,7 +568,7 @@ namespace MelnoNo
                             (foPrnGenerationMessage.PRNType == (int)CommonFunction.PRNType.PDF_Report) ||
                             (foPrnGenerationMessage.Case == 107))
                         {
-                            liIsPrinted = PdfPrintLib.PrintPDF(foPrnGenerationMessage, fsPrintFilesFolderLocation, true, 1);
+                            flgIsPrinted = PdfPrintLib.PrintPDF(foPrnGenerationMessage, fsPrintFilesFolderLocation, true, 1);
                         }
                         else if (foPrnGenerationMessage.Case == 106)
                         {
@@ -576,7 +576,7 @@ namespace MelnoNo
                             if (IsQuotableArgument(lsPrintFile) && IsQuotableArgument(foPrnGenerationMessage.PrinterName))
                             {
                                 string lsCmdSt = "copy /B \"" + lsPrintFile + "\" \"" + foPrnGenerationMessage.PrinterName + "\"";
-                                liIsPrinted = PrintPRNClass.PrintPRNFile(foPrnGenerationMessage.PRNID, foPrnGenerationMessage.PUMLogID, foPrnGenerationMessage.UserID, lsCmdSt, foPrnGenerationMessage.PrinterName);
+                                flgIsPrinted = PrintPRNClass.PrintPRNFile(foPrnGenerationMessage.PRNID, foPrnGenerationMessage.PUMLogID, foPrnGenerationMessage.UserID, lsCmdSt, foPrnGenerationMessage.PrinterName);
                             }
                             else
                             {
@@ -591,14 +591,14 @@ namespace MelnoNo
                             if (IsQuotableArgument(lsPrintFile) && IsQuotableArgument(foPrnGenerationMessage.PrinterName))
                             {
                                 string lsCmdSt = "copy /B \"" + lsPrintFile + "\" \"" + foPrnGenerationMessage.PrinterName + "\"";
-                                liIsPrinted = PrintPRNClass.PrintPRNFile(foPrnGenerationMessage.PRNID, foPrnGenerationMessage.PUMLogID, foPrnGenerationMessage.UserID, lsCmdSt, foPrnGenerationMessage.PrinterName);
+                                flgIsPrinted = PrintPRNClass.PrintPRNFile(foPrnGenerationMessage.PRNID, foPrnGenerationMessage.PUMLogID, foPrnGenerationMessage.UserID, lsCmdSt, foPrnGenerationMessage.PrinterName);
                             }
                             else
                             {
                                 CommonFunction.Activity_Log("PUMLogID[" + foPrnGenerationMessage.PUMLogID.ToString() + "] Invalid print file or printer name");
                             }
                         }
-                        if (liIsPrinted)
+                        if (flgIsPrinted)
                         {
                            
                             if (foPrnGenerationMessage.Case == 106)

@@ -564,7 +564,7 @@ namespace MelnoNo
                 foPrnLog.UserID = CommonVariables.miUserID;
                 foPrnLog.MachineName = CommonVariables.msMachineName;
 
-                string foJson = JsonConvert.SerializeObject(foPrnLog);
+                string lsJson = JsonConvert.SerializeObject(foPrnLog);
 
                 // Ten seconds bounds the ping so a half-open connection is reported as not
                 // connected instead of hanging the monitor.
@@ -572,10 +572,10 @@ namespace MelnoNo
                 {
                     try
                     {
-                        string moOutputMessage = await moHubConnection.InvokeAsync<string>("CheckIFNPUConnected", foJson, cts.Token).ConfigureAwait(false);
+                        string lsOutputMessage = await moHubConnection.InvokeAsync<string>("CheckIFNPUConnected", lsJson, cts.Token).ConfigureAwait(false);
                         // Compared in lower case, so "Online" and "ONLINE" also count; a null
                         // reply throws and is caught as false.
-                        return (moOutputMessage.ToLower() == "online") ? true : false;
+                        return (lsOutputMessage.ToLower() == "online") ? true : false;
                     }
                     catch (TaskCanceledException)
                     {
@@ -609,19 +609,19 @@ namespace MelnoNo
         {
             JobPrintMessage foPrnLog = NewJobPrintMessage(foPrintJob, fsStatus, fiStatus);
 
-            string foJson = JsonConvert.SerializeObject(foPrnLog);
-            CommonFunction.Activity_Log("[" + foPrintJob.PUMLogID + "][" + fsStatus + "] SignalR >> UpdateJobStatus: " + foJson);
+            string lsJson = JsonConvert.SerializeObject(foPrnLog);
+            CommonFunction.Activity_Log("[" + foPrintJob.PUMLogID + "][" + fsStatus + "] SignalR >> UpdateJobStatus: " + lsJson);
             // Not awaited, so a failed send is not seen here and statuses sent in quick succession
             // are not guaranteed to be delivered in call order.
-            moHubConnection.InvokeAsync("UpdateJobStatus", foJson);
+            moHubConnection.InvokeAsync("UpdateJobStatus", lsJson);
 
             // The same status is sent a second time under the admin's user ID so the admin who
             // started the job also receives it; the first send always carries the job owner's ID.
             if (foPrintJob.AdminUserID > 0)
             {
                 foPrnLog.UserID = foPrintJob.AdminUserID;
-                foJson = JsonConvert.SerializeObject(foPrnLog);
-                moHubConnection.InvokeAsync("UpdateJobStatus", foJson);
+                lsJson = JsonConvert.SerializeObject(foPrnLog);
+                moHubConnection.InvokeAsync("UpdateJobStatus", lsJson);
             }
         }
 

@@ -245,8 +245,8 @@ namespace MelnoNo
                     case "SpeedTest":
                         Thread thrSpeedTest = new Thread(delegate ()
                         {
-                            string msSPeedLog = CommonFunction.SpeedTest();
-                            SendEmail.SendLogToDeveloper("Speed Test", msSPeedLog, true, 3);
+                            string lsSpeedLog = CommonFunction.SpeedTest();
+                            SendEmail.SendLogToDeveloper("Speed Test", lsSpeedLog, true, 3);
                         });
                         thrSpeedTest.Start();
                         break;

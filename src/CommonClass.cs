@@ -111,8 +111,6 @@ namespace MelnoNo
 
         public static string GetPrinterDriverName(string fsSharedPrinter)
         {
-            System.Text.StringBuilder loActivityString = new System.Text.StringBuilder();
-
             try
             {
                 string lsMachineName = SystemInformation.ComputerName;
@@ -137,7 +135,7 @@ namespace MelnoNo
                         else
                         {
                             //local connection name
-                            lsPrinterSharedName = Convert.ToString(@"\\" + lsMachineName + @"\" + Convert.ToString(loObject["ShareName"]));
+                            lsPrinterSharedName = @"\\" + lsMachineName + @"\" + Convert.ToString(loObject["ShareName"]);
                         }
 
                         if (lsPrinterSharedName.ToLower() == fsSharedPrinter.ToLower())
@@ -149,7 +147,7 @@ namespace MelnoNo
             }
             catch (Exception ex)
             {
-                CommonFunction.CreateErrorLog("PrinterClass:GetPrinterDriverName()", ex.StackTrace.ToString(),
+                CommonFunction.CreateErrorLog("PrinterClass:GetPrinterDriverName()", ex.StackTrace,
                     ex.Message, CommonFunction.ErrorCase.General);
 
                 return string.Empty;
@@ -165,8 +163,6 @@ namespace MelnoNo
             tblPrinter.Columns.Add("MachineName", typeof(string));
 
             System.Data.DataRow loDataRow;
-            System.Text.StringBuilder loActivityString = new System.Text.StringBuilder();
-
             try
             {
 
@@ -192,7 +188,7 @@ namespace MelnoNo
                         else
                         {
                             //local connection name
-                            loDataRow["PrinterName"] = Convert.ToString(@"\\" + lsMachineName + @"\" + Convert.ToString(loObject["ShareName"]));
+                            loDataRow["PrinterName"] = @"\\" + lsMachineName + @"\" + Convert.ToString(loObject["ShareName"]);
                         }
                         loDataRow["MachineName"] = lsMachineName;
 
@@ -204,7 +200,7 @@ namespace MelnoNo
             }
             catch (Exception ex)
             {
-                CommonFunction.CreateErrorLog("PrinterClass:ListAvailablePrinters()", ex.StackTrace.ToString(),
+                CommonFunction.CreateErrorLog("PrinterClass:ListAvailablePrinters()", ex.StackTrace,
                     ex.Message, CommonFunction.ErrorCase.General);
 
                 return tblPrinter;
@@ -383,7 +379,6 @@ namespace MelnoNo
 
 
                 //send the job to printer queue
-                string sFuncExecuted = string.Empty;
                 if (flgIsUseAdobe)
                 {
                     using (var cts = new System.Threading.CancellationTokenSource())
@@ -397,8 +392,6 @@ namespace MelnoNo
 
                         try
                         {
-                            sFuncExecuted = "PrintWithAdobe";
-
                             if (printTask.Wait(120000, token))
                             {
                                 printStatus = printTask.Result;
@@ -430,7 +423,6 @@ namespace MelnoNo
                 {
                     loMessageBuilder.AppendLine("file being sent to printer using Print");
                     printStatus = pdfPrint.Print(fsPrintFilesFolderLocation + lsFileName);
-                    sFuncExecuted = "Print";
                 }
 
                 if (printStatus == PdfPrintingNet.PdfPrint.Status.OK)

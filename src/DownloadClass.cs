@@ -59,7 +59,7 @@ namespace MelnoNo
                 if (CommonVariables.moNPUSettings.userSettings.ChunkDownload)
                 {
                     // download a file asynchronously
-                    await downloader.DownloadFileTaskAsync(fsDownloadURL.ToString(), fsFullLocalFilePathToDownload.ToString());
+                    await downloader.DownloadFileTaskAsync(fsDownloadURL, fsFullLocalFilePathToDownload);
                 }
                 else
                 {

@@ -101,10 +101,9 @@ namespace MelnoNo
         public static DataTable ListAvailablePrinters()
         {
             DataTable oDataTable = new DataTable("tblPrinter");
-            oDataTable.Columns.Add("PrinterName", System.Type.GetType("System.String"));
-            oDataTable.Columns.Add("MachineName", System.Type.GetType("System.String"));
+            oDataTable.Columns.Add("PrinterName", typeof(string));
+            oDataTable.Columns.Add("MachineName", typeof(string));
             DataRow oDataRow;
-            StringBuilder oStringBuilder = new StringBuilder();
             try
             {
                 String sAddress = SystemInformation.ComputerName;
@@ -121,7 +120,7 @@ namespace MelnoNo
                         if ((bool)result["Network"])
                             oDataRow["PrinterName"] = Convert.ToString(result["ServerName"]) + "\\" + Convert.ToString(result["ShareName"]);
                         else
-                            oDataRow["PrinterName"] = Convert.ToString("\\\\" + sAddress + "\\" + Convert.ToString(result["ShareName"]));
+                            oDataRow["PrinterName"] = "\\\\" + sAddress + "\\" + Convert.ToString(result["ShareName"]);
 
                         oDataRow["MachineName"] = sAddress;
                         oDataTable.Rows.Add(oDataRow);

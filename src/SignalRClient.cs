@@ -575,7 +575,7 @@ namespace MelnoNo
                         string lsOutputMessage = await moHubConnection.InvokeAsync<string>("CheckIFNPUConnected", lsJson, cts.Token).ConfigureAwait(false);
                         // Compared in lower case, so "Online" and "ONLINE" also count; a null
                         // reply throws and is caught as false.
-                        return (lsOutputMessage.ToLower() == "online") ? true : false;
+                        return lsOutputMessage.ToLower() == "online";
                     }
                     catch (TaskCanceledException)
                     {
@@ -636,7 +636,7 @@ namespace MelnoNo
             // AdminUserID is only copied when positive, so zero or a negative value leaves the
             // message default in place.
             if (foPrintJob.AdminUserID > 0)
-                foPrnLog.AdminUserID = Convert.ToInt32(foPrintJob.AdminUserID);
+                foPrnLog.AdminUserID = foPrintJob.AdminUserID;
             foPrnLog.Status = fiStatus;
             foPrnLog.stStatus = fsStatus;
             foPrnLog.UserID = foPrintJob.UserID;

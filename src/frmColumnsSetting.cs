@@ -47,7 +47,7 @@ namespace MelnoNo
             {
                 for (int liCount = 0; liCount < MasterForm.moPrintJobQueue.dataGridView1.ColumnCount; liCount++)
                 {
-                    moColumnsList.Add(MasterForm.moPrintJobQueue.dataGridView1.Columns[liCount].Name.ToString());
+                    moColumnsList.Add(MasterForm.moPrintJobQueue.dataGridView1.Columns[liCount].Name);
                 }
             }));
 
@@ -78,7 +78,7 @@ namespace MelnoNo
 
                     lbl.AutoSize = true;
                     lbl.Font = new Font("Arial", 10f);
-                    lbl.Name = "lbl" + lsColumnName.ToString();
+                    lbl.Name = "lbl" + lsColumnName;
                     lbl.Padding = new Padding(0, 3, 0, 0);
 
                     pnl.TabIndex = 2;
@@ -108,10 +108,10 @@ namespace MelnoNo
 
                     chkbox.Font = new Font("Arial", 10f);
                     chkbox.Location = new Point(ciChkLeft, ciChkTop);
-                    chkbox.Name = lsColumnName.ToString();
+                    chkbox.Name = lsColumnName;
                     chkbox.Size = new Size(95, 22);
                     chkbox.TabIndex = 68;
-                    chkbox.Text = lsColumnName.ToString();
+                    chkbox.Text = lsColumnName;
                     chkbox.UseVisualStyleBackColor = true;
 
                     this.Controls.Add(chkbox);

@@ -38,8 +38,8 @@ namespace MelnoNo
                 foreach (X509Certificate2 cert in certCollection)
                 {
                     // The match is by FriendlyName only, so the same certificate stored under
-                    // another name counts as missing. Line 55 sets this exact name so the next
-                    // start finds it.
+                    // another name counts as missing. The import below sets this exact name so the
+                    // next start finds it.
                     if (cert.FriendlyName == "thawte Primary Root CA - G3")
                     {
                         isCert = true;                    
